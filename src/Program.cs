@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using CommandLine;
 using Newtonsoft.Json;
 using Tulpep.Zallario.Utils;
+using Utils = Tulpep.Zallario.Utils;
 
 namespace Tulpep.EvneRix
 {
@@ -265,7 +266,7 @@ namespace Tulpep.EvneRix
                 // The next deadline is set before reporting, so a failed report is not retried
                 // until five hours later.
                 reportDetailsTime = DateTime.Now.AddHours(5);
-                actions.ReportComputerDetails(Environment.MachineName);
+                actions.ReportComputerDetails(Environment.MachineName, version);
                 Utils.RegKeys.SetZallarioRegistrySetting("AgentVersionExecuted", version, "");
             }
 

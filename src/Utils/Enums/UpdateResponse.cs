@@ -1,0 +1,9 @@
+namespace Tulpep.Zallario.Utils.Enums
+{
+    public enum UpdateResponse
+    {
+        UpdateDownloaded,
+        NoUpdateRequired,
+        GeneralError
+    }
+}
