@@ -15,6 +15,7 @@ namespace Tulpep.Zallario.Utils
     {
         private Logging _logging;
         private CommandExecutor _commandExecutor;
+        private string _domain;
 
         public ActiveDirectoryUtils(Logging logging)
         {
@@ -37,7 +38,7 @@ namespace Tulpep.Zallario.Utils
         /// </summary>
         public Tuple<AdUser, AdComputer> GetUserAndComputerInfo(string computerName)
         {
-            string domain = _commandExecutor.GetWmicValue("computersystem get domain");
+            string domain = _domain = _commandExecutor.GetWmicValue("computersystem get domain");
             if (string.IsNullOrEmpty(domain))
             {
                 _logging.Info("\tThis computer has no domain");
@@ -88,13 +89,13 @@ namespace Tulpep.Zallario.Utils
         }
 
         /// <summary>
-        /// Sets the given attributes of the computer and commits them: a null value clears the
-        /// attribute, a list replaces all of its values.
+        /// Sets the given attributes of a computer that was read last, in the domain that it was
+        /// read from, and commits them: a null value clears the attribute, a list replaces all of
+        /// its values.
         /// </summary>
         public void UpdateComputerAttributes(AdComputer computer, IDictionary<string, object> attributes)
         {
-            string domain = _commandExecutor.GetWmicValue("computersystem get domain");
-            using (DirectoryEntry entry = new DirectoryEntry(GetLdapPath(domain, computer.DistinguishedName)))
+            using (DirectoryEntry entry = new DirectoryEntry(GetLdapPath(_domain, computer.DistinguishedName)))
             {
                 foreach (var attribute in attributes)
                 {
