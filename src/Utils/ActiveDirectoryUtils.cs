@@ -38,15 +38,15 @@ namespace Tulpep.Zallario.Utils
         /// </summary>
         public Tuple<AdUser, AdComputer> GetUserAndComputerInfo(string computerName)
         {
-            string domain = _domain = _commandExecutor.GetWmicValue("computersystem get domain");
-            if (string.IsNullOrEmpty(domain))
+            _domain = _commandExecutor.GetWmicValue("computersystem get domain");
+            if (string.IsNullOrEmpty(_domain))
             {
                 _logging.Info("\tThis computer has no domain");
                 return null;
             }
 
             SearchResult result;
-            using (DirectoryEntry root = new DirectoryEntry(GetLdapPath(domain, string.Join(",", domain.Split('.').Select(part => "DC=" + part)))))
+            using (DirectoryEntry root = new DirectoryEntry(GetLdapPath(_domain, string.Join(",", _domain.Split('.').Select(part => "DC=" + part)))))
             using (DirectorySearcher searcher = new DirectorySearcher(root, $"(&(objectClass=computer)(cn={computerName}))"))
             {
                 try
@@ -55,13 +55,13 @@ namespace Tulpep.Zallario.Utils
                 }
                 catch (Exception ex)
                 {
-                    _logging.Info($"\tActive Directory of {domain} can't be reached: {ex.Message}");
+                    _logging.Info($"\tActive Directory of {_domain} can't be reached: {ex.Message}");
                     return null;
                 }
             }
             if (result == null)
             {
-                throw new Exception($"Computer {computerName} not found in Active Directory of {domain}");
+                throw new Exception($"Computer {computerName} not found in Active Directory of {_domain}");
             }
 
             var user = new AdUser
@@ -73,7 +73,7 @@ namespace Tulpep.Zallario.Utils
             var computer = new AdComputer
             {
                 Name = GetValue(result, "cn"),
-                DistinguishedName = result.Path.Substring(GetLdapPath(domain, string.Empty).Length),
+                DistinguishedName = result.Path.Substring(GetLdapPath(_domain, string.Empty).Length),
                 SerialNumber = GetValue(result, "zallario-SerialNumber"),
                 Manufacturer = GetValue(result, "zallario-Manufacturer"),
                 Model = GetValue(result, "zallario-Model"),
