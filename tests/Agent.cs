@@ -34,7 +34,10 @@ namespace Tulpep.EvneRix.Tests
             return Directory.Exists(Path.Combine(directory, "stubs")) ? directory : FindRoot(Path.GetDirectoryName(directory.TrimEnd('/')));
         }
 
-        public static (int ExitCode, string Output, string Error) Shell(string program, string arguments, string input = null)
+        /// <summary>
+        /// A program with redirected input and output and stubs/bin first on PATH.
+        /// </summary>
+        public static ProcessStartInfo StartInfo(string program, string arguments)
         {
             var startInfo = new ProcessStartInfo(program, arguments)
             {
@@ -44,7 +47,12 @@ namespace Tulpep.EvneRix.Tests
                 RedirectStandardError = true
             };
             startInfo.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
-            using (Process process = Process.Start(startInfo))
+            return startInfo;
+        }
+
+        public static (int ExitCode, string Output, string Error) Shell(string program, string arguments, string input = null)
+        {
+            using (Process process = Process.Start(StartInfo(program, arguments)))
             {
                 process.StandardInput.Write(input ?? string.Empty);
                 process.StandardInput.Close();

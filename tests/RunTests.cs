@@ -17,15 +17,8 @@ namespace Tulpep.EvneRix.Tests
                 "zallario-BiosPasswordExpirationTime: " + expired, "zallario-BootOrder: PXEBOOT:NVMe0");
 
             // Ctrl+C reaches the agent through a terminal, as when a user runs it.
-            var startInfo = new ProcessStartInfo("script", $"-qec \"mono '{Exe}' run --verbose\" /dev/null")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            startInfo.EnvironmentVariables["PATH"] = Root + "/stubs/bin:" + Environment.GetEnvironmentVariable("PATH");
             var output = new StringBuilder();
-            using (Process agent = Process.Start(startInfo))
+            using (Process agent = Process.Start(StartInfo("script", $"-qec \"mono '{Exe}' run --verbose\" /dev/null")))
             {
                 string line;
                 while ((line = agent.StandardOutput.ReadLine()) != null && !line.Contains("Zallario ended"))
