@@ -16,9 +16,12 @@ namespace Tulpep.EvneRix.Tests
             SetAttributes("ms-Mcs-AdmPwdExpirationTime: " + expired, "zallario-BiosPassword: Current1234",
                 "zallario-BiosPasswordExpirationTime: " + expired, "zallario-BootOrder: PXEBOOT:NVMe0");
 
-            // Ctrl+C reaches the agent through a terminal, as when a user runs it.
+            // Ctrl+C reaches the agent through a terminal, as when a user runs it; Mono only
+            // handles it when TERM names a terminal, which a CI job's TERM=dumb does not.
             var output = new StringBuilder();
-            using (Process agent = Process.Start(StartInfo("script", $"-qec \"mono '{Exe}' run --verbose\" /dev/null")))
+            ProcessStartInfo startInfo = StartInfo("script", $"-qec \"mono '{Exe}' run --verbose\" /dev/null");
+            startInfo.EnvironmentVariables["TERM"] = "xterm";
+            using (Process agent = Process.Start(startInfo))
             {
                 string line;
                 while ((line = agent.StandardOutput.ReadLine()) != null && !line.Contains("Zallario ended"))
