@@ -16,10 +16,10 @@ namespace Tulpep.EvneRix.Tests
             SetAttributes("ms-Mcs-AdmPwdExpirationTime: " + expired, "zallario-BiosPassword: Current1234",
                 "zallario-BiosPasswordExpirationTime: " + expired, "zallario-BootOrder: PXEBOOT:NVMe0");
 
-            // Ctrl+C reaches the agent through a terminal, as when a user runs it; Mono only
-            // handles it when TERM names a terminal, which a CI job's TERM=dumb does not.
+            // Ctrl+C reaches the agent through a terminal, as when a user runs it, with no shell
+            // between them; Mono only handles it when TERM names a terminal, which TERM=dumb does not.
             var output = new StringBuilder();
-            ProcessStartInfo startInfo = StartInfo("script", $"-qec \"mono '{Exe}' run --verbose\" /dev/null");
+            ProcessStartInfo startInfo = StartInfo("script", $"-qec \"exec mono '{Exe}' run --verbose\" /dev/null");
             startInfo.EnvironmentVariables["TERM"] = "xterm";
             using (Process agent = Process.Start(startInfo))
             {
