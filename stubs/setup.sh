@@ -7,7 +7,7 @@ set -euo pipefail
 stubs=$(cd "$(dirname "$0")" && pwd)
 state=$stubs/state
 
-if ! command -v mono mcs slapd ldapsearch openssl cert-sync >/dev/null; then
+if ! type mono mcs csharp slapd ldapsearch openssl cert-sync >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete slapd ldap-utils openssl ca-certificates-mono >/dev/null
 fi
