@@ -460,7 +460,14 @@ namespace Tulpep.EvneRix
                 }
                 _logging.Info($"\tInstalling update");
 
-                // Replace agent exe
+                // Replace agent exe with the update that the service downloads and checks itself, as
+                // the user can change the updater copy and what it prints
+                processResponse = DownloadAgentUpdate();
+                if (processResponse.ExitCode != UpdateResponse.UpdateDownloaded.GetHashCode())
+                {
+                    _logging.Error($"\t{processResponse.StdError}{processResponse.StdOutput}");
+                    return;
+                }
                 var newAppPath = Path.GetFullPath(processResponse.StdOutput);
                 File.Move(Constants.AgentInstallPath, Constants.AgentInstallOldTempPath);
                 File.Move(newAppPath, Constants.AgentInstallPath);
@@ -550,20 +557,20 @@ namespace Tulpep.EvneRix
                     processResponse.ExitCode = UpdateResponse.GeneralError.GetHashCode();
                 }
 
-                var installBinaryPath = processResponse.StdOutput;
                 // Check update info
                 if (processResponse.ExitCode == UpdateResponse.GeneralError.GetHashCode())
                 {
                     _logging.Error($"\t{processResponse.StdError}");
-                    // Fallback
-                    var installResponse = DownloadZallarioCloud();
-                    if (installResponse.ExitCode == UpdateResponse.GeneralError.GetHashCode())
-                    {
-                        _logging.Error($"\tFallback: {installResponse.StdError}");
-                        return;
-                    }
-                    installBinaryPath = installResponse.StdOutput;
                 }
+                // The setup that runs is the one that the service downloads and checks itself, as
+                // the user can change the installer copy and what it prints
+                var installResponse = DownloadZallarioCloud();
+                if (installResponse.ExitCode == UpdateResponse.GeneralError.GetHashCode())
+                {
+                    _logging.Error($"\tFallback: {installResponse.StdError}");
+                    return;
+                }
+                var installBinaryPath = installResponse.StdOutput;
 
                 _logging.Info($"\tInstalling Zallario Cloud");
                 var commandExecuted = _commandExecutor.ExecuteCommand($"\"{installBinaryPath}\" install {companyToken}");
