@@ -240,8 +240,8 @@ namespace Tulpep.EvneRix
                     using (var responseStream = exeResponse.GetResponseStream())
                     {
                         BinaryReader br = new BinaryReader(responseStream);
-                        byte[] exeYes = br.ReadBytes((Int32)exeResponse.ContentLength);
-                        File.WriteAllBytes(appPath, exeYes);
+                        byte[] exeBytes = br.ReadBytes((Int32)exeResponse.ContentLength);
+                        File.WriteAllBytes(appPath, exeBytes);
                         br.Dispose();
                     }
                 }
@@ -334,8 +334,8 @@ namespace Tulpep.EvneRix
                     {
                         var fileHelper = new FileHelper(_logging);
                         BinaryReader br = new BinaryReader(responseStream);
-                        byte[] exeYes = fileHelper.ReadAllBytes(br);
-                        File.WriteAllBytes(appPath, exeYes);
+                        byte[] exeBytes = fileHelper.ReadAllBytes(br);
+                        File.WriteAllBytes(appPath, exeBytes);
                         br.Dispose();
                     }
                 }
