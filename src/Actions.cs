@@ -78,7 +78,7 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 // Walks the InnerException chain so wrapped directory or WMI errors are logged in
                 // full. Each level adds one message and one stack trace, separated by a dashed
                 // line, and both lists are in the same order.
@@ -86,12 +86,12 @@ namespace Tulpep.EvneRix
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("\tError validating AD information: " + message + "\n\n\tStack trace: " + sackTrace);
+                _logging.Error("\tError validating AD information: " + message + "\n\n\tStack trace: " + stackTrace);
                 return 2;
             }
         }
@@ -128,17 +128,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error handling user password: " + message + "\n\nStack trace: " + sackTrace);
+                _logging.Error("Error handling user password: " + message + "\n\nStack trace: " + stackTrace);
             }
             return false;
         }
@@ -163,17 +163,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error handling BIOS password validation: " + message + "\n\nStack trace: " + sackTrace);
+                _logging.Error("Error handling BIOS password validation: " + message + "\n\nStack trace: " + stackTrace);
             }
             return null;
         }
@@ -199,17 +199,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error handling Boot Order modification: " + message + "\n\nStack trace: " + sackTrace);
+                _logging.Error("Error handling Boot Order modification: " + message + "\n\nStack trace: " + stackTrace);
             }
             return false;
         }
@@ -235,17 +235,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error handling BIOS Password modification: " + message + "\n\nStack trace: " + sackTrace);
+                _logging.Error("Error handling BIOS Password modification: " + message + "\n\nStack trace: " + stackTrace);
             }
             return false;
         }
@@ -270,17 +270,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error getting BIOS password history: " + message + "\n\nStack trace: " + sackTrace);
+                _logging.Error("Error getting BIOS password history: " + message + "\n\nStack trace: " + stackTrace);
             }
             return null;
         }
@@ -304,17 +304,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error handling Bitlocker modification: " + message + "\n\nStack trace: " + sackTrace);
+                _logging.Error("Error handling Bitlocker modification: " + message + "\n\nStack trace: " + stackTrace);
             }
         }
 
@@ -337,17 +337,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("\tError reporting computer details: " + message + "\n\n\tStack trace: " + sackTrace);
+                _logging.Error("\tError reporting computer details: " + message + "\n\n\tStack trace: " + stackTrace);
             }
             return false;
         }
@@ -371,17 +371,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error reporting execution timestamp: " + message + "\n\n\tStack trace: " + sackTrace);
+                _logging.Error("Error reporting execution timestamp: " + message + "\n\n\tStack trace: " + stackTrace);
             }
         }
 
@@ -408,17 +408,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error handling get current information from AD: " + message + "\n\nStack trace: " + sackTrace);
+                _logging.Error("Error handling get current information from AD: " + message + "\n\nStack trace: " + stackTrace);
             }
             return null;
         }

@@ -37,17 +37,17 @@ namespace Tulpep.EvneRix
             catch (System.Exception ex)
             {
                 string message = string.Empty;
-                string sackTrace = string.Empty;
+                string stackTrace = string.Empty;
                 while (ex != null)
                 {
                     message += ex.Message + System.Environment.NewLine;
                     message += "-------------" + System.Environment.NewLine;
-                    sackTrace += ex.StackTrace + System.Environment.NewLine;
-                    sackTrace += "-------------" + System.Environment.NewLine;
+                    stackTrace += ex.StackTrace + System.Environment.NewLine;
+                    stackTrace += "-------------" + System.Environment.NewLine;
                     ex = ex.InnerException;
                 }
 
-                _logging.Error("Error: " + message + "\nStack trace: " + sackTrace);
+                _logging.Error("Error: " + message + "\nStack trace: " + stackTrace);
             }
             finally
             {
