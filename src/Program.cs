@@ -15,9 +15,9 @@ namespace Tulpep.EvneRix
         /// A default logger so errors raised before a verb handler replaces it can still be logged.
         /// Every handler reassigns this field with its own verbosity.
         /// </summary>
-        static Tulpep.Zallario.Utils.Logging _logging = new Utils.Logging(true, false);
+        static Utils.Logging _logging = new Utils.Logging(true, false);
         static DateTime reportDetailsTime = DateTime.MinValue;
-        static Tulpep.Zallario.Utils.CommandExecutor _commandExecutor = new Utils.CommandExecutor();
+        static Utils.CommandExecutor _commandExecutor = new Utils.CommandExecutor();
 
         static int Main(string[] args)
         {
@@ -56,9 +56,9 @@ namespace Tulpep.EvneRix
             Environment.Exit(1);
         }
 
-        private static int RunAndReturnExitCode(Tulpep.EvneRix.RunVerb opts)
+        private static int RunAndReturnExitCode(RunVerb opts)
         {
-            _logging = new Tulpep.Zallario.Utils.Logging(opts.Verbose);
+            _logging = new Utils.Logging(opts.Verbose);
 
             if (!WindowsService.IsAdministrator())
             {
@@ -85,7 +85,7 @@ namespace Tulpep.EvneRix
             // Due time zero runs the first pass immediately, then every hour. A pass that takes
             // longer than an hour can overlap with the next one, since System.Threading.Timer does
             // not wait for the callback to finish.
-            Tulpep.EvneRix.Program.executionInterval = new Timer((e) =>
+            executionInterval = new Timer((e) =>
             {
                 StartLogic(actions, windowsService);
             }, null, TimeSpan.Zero, longTime);
@@ -93,7 +93,7 @@ namespace Tulpep.EvneRix
             // The timer is only reachable through a static field, but this keeps it reachable
             // until here even if that field were later changed to a local; a collected Timer stops
             // firing.
-            GC.KeepAlive(Tulpep.EvneRix.Program.executionInterval);
+            GC.KeepAlive(executionInterval);
             // Blocks the calling thread until Ctrl+C sets the event; the timer callbacks keep
             // running on pool threads meanwhile, so the process stays alive as an agent until
             // interrupted.
@@ -101,13 +101,13 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int StartDownloadingUpdate(Tulpep.EvneRix.UpdateVerb opts)
+        private static int StartDownloadingUpdate(UpdateVerb opts)
         {
             // The second argument differs from Run, Install and the single-command verbs, which
             // all construct Logging without it.
-            _logging = new Tulpep.Zallario.Utils.Logging(opts.Verbose, true);
+            _logging = new Utils.Logging(opts.Verbose, true);
             WindowsService windowsService = new WindowsService(_logging);
-            Tulpep.Zallario.Utils.Entities.ProcessResponse processResponse = windowsService.DownloadAgentUpdate();
+            Utils.Entities.ProcessResponse processResponse = windowsService.DownloadAgentUpdate();
             _logging.Print(JsonConvert.SerializeObject(processResponse));
 
             // Unlike the single-command verbs, the exit code of the download itself is passed
@@ -115,19 +115,19 @@ namespace Tulpep.EvneRix
             return processResponse.ExitCode;
         }
 
-        private static int StartDownloadingZallarioCloud(Tulpep.EvneRix.InstallCloudVerb opts)
+        private static int StartDownloadingZallarioCloud(InstallCloudVerb opts)
         {
-            _logging = new Tulpep.Zallario.Utils.Logging(opts.Verbose, true);
+            _logging = new Utils.Logging(opts.Verbose, true);
             WindowsService windowsService = new WindowsService(_logging);
-            Tulpep.Zallario.Utils.Entities.ProcessResponse processResponse = windowsService.DownloadZallarioCloud();
+            Utils.Entities.ProcessResponse processResponse = windowsService.DownloadZallarioCloud();
             _logging.Print(JsonConvert.SerializeObject(processResponse));
 
             return processResponse.ExitCode;
         }
 
-        private static int InstallAndReturnExitCode(Tulpep.EvneRix.InstallVerb opts)
+        private static int InstallAndReturnExitCode(InstallVerb opts)
         {
-            _logging = new Tulpep.Zallario.Utils.Logging(opts.Verbose);
+            _logging = new Utils.Logging(opts.Verbose);
 
             if (!WindowsService.IsAdministrator())
             {
@@ -164,9 +164,9 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int UninstallAndReturnExitCode(Tulpep.EvneRix.UninstallVerb opts)
+        private static int UninstallAndReturnExitCode(UninstallVerb opts)
         {
-            _logging = new Tulpep.Zallario.Utils.Logging(opts.Verbose);
+            _logging = new Utils.Logging(opts.Verbose);
 
             if (!WindowsService.IsAdministrator())
             {
@@ -293,9 +293,9 @@ namespace Tulpep.EvneRix
             _logging.Info("\tZallario ended");
         }
 
-        private static int CheckIfADInformationIsValid(Tulpep.EvneRix.IsAdInfoValidVerb opts)
+        private static int CheckIfADInformationIsValid(IsAdInfoValidVerb opts)
         {
-            _logging = new Tulpep.Zallario.Utils.Logging(opts.Verbose);
+            _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
             int isADInformationValid = actions.IsADInformationValid(Environment.MachineName);
 
@@ -318,7 +318,7 @@ namespace Tulpep.EvneRix
                     break;
             }
 
-            Tulpep.Zallario.Utils.Entities.ProcessResponse generalProcessResponse = new Utils.Entities.ProcessResponse
+            Utils.Entities.ProcessResponse generalProcessResponse = new Utils.Entities.ProcessResponse
             {
                 ExitCode = isADInformationValid,
                 StdOutput = stdOutput
@@ -330,13 +330,13 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int ReportComputerDetailsToAd(Tulpep.EvneRix.ReportDetailsToAdVerb opts)
+        private static int ReportComputerDetailsToAd(ReportDetailsToAdVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
             bool response = actions.ReportComputerDetails(Environment.MachineName, opts.version);
 
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
             {
                 ExitCode = response ? 0 : 1,
                 StdOutput = response.ToString()
@@ -346,13 +346,13 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int ChengeUserPassword(Tulpep.EvneRix.ChangeAdminPasswordVerb opts)
+        private static int ChengeUserPassword(ChangeAdminPasswordVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
             bool response = actions.HandleChangeUserPassword(Environment.MachineName, opts.ExpirateNow);
 
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
             {
                 ExitCode = response ? 0 : 1,
                 StdOutput = response.ToString()
@@ -361,13 +361,13 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int CheckIfBiosPasswordIsValid(Tulpep.EvneRix.CheckBiosPasswordVerb opts)
+        private static int CheckIfBiosPasswordIsValid(CheckBiosPasswordVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
             // ExitCode starts at 1, so an excluded BIOS reports failure with "False" as its
             // output.
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse { ExitCode = 1 };
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse { ExitCode = 1 };
 
             if (actions.IsBiosExcluded())
             {
@@ -376,7 +376,7 @@ namespace Tulpep.EvneRix
                 return 0;
             }
 
-            Tulpep.Zallario.Utils.Entities.BiosPasswordValidation passwordValidationResponse = actions.HandleBiosPasswordValidation(Environment.MachineName);
+            Utils.Entities.BiosPasswordValidation passwordValidationResponse = actions.HandleBiosPasswordValidation(Environment.MachineName);
 
             // A non-null validation reports OK even when the password was found invalid; callers
             // have to read the serialized object to see that.
@@ -387,11 +387,11 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int ChangeBootOrder(Tulpep.EvneRix.ChangeBootOrderVerb opts)
+        private static int ChangeBootOrder(ChangeBootOrderVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse { ExitCode = 1 };
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse { ExitCode = 1 };
 
             if (actions.IsBiosExcluded())
             {
@@ -409,11 +409,11 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int ChangeBiosPassword(Tulpep.EvneRix.ChangeBiosPasswordVerb opts)
+        private static int ChangeBiosPassword(ChangeBiosPasswordVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse { ExitCode = 1 };
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse { ExitCode = 1 };
 
             if (actions.IsBiosExcluded())
             {
@@ -431,13 +431,13 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int GetBiosPasswordHistory(Tulpep.EvneRix.GetBiosPasswordHistoryVerb opts)
+        private static int GetBiosPasswordHistory(GetBiosPasswordHistoryVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
             List<string> adPasswords = actions.ReportBiosPasswordHistory(Environment.MachineName);
 
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
             {
                 ExitCode = adPasswords != null ? 0 : 1,
                 StdOutput = JsonConvert.SerializeObject(adPasswords)
@@ -447,13 +447,13 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int GetCurrentInformationFromAd(Tulpep.EvneRix.GetCurrentAdInformationVerb opts)
+        private static int GetCurrentInformationFromAd(GetCurrentAdInformationVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
-            Tulpep.Zallario.Utils.Entities.AdInformation adInformation = actions.HandleGetCurrentInformationFromAd(Environment.MachineName);
+            Utils.Entities.AdInformation adInformation = actions.HandleGetCurrentInformationFromAd(Environment.MachineName);
 
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
             {
                 ExitCode = adInformation != null ? 0 : 1,
                 StdOutput = JsonConvert.SerializeObject(adInformation)
@@ -463,15 +463,15 @@ namespace Tulpep.EvneRix
             return 0;
         }
 
-        private static int CheckIfBiosHasPassword(Tulpep.EvneRix.CheckIfBiosHasPasswordVerb opts)
+        private static int CheckIfBiosHasPassword(CheckIfBiosHasPasswordVerb opts)
         {
             _logging = new Utils.Logging(opts.Verbose);
             Actions actions = new Actions(_logging);
             // passwordInBios is dereferenced without a null check, so a null return would throw
             // and reach the unhandled-exception handler, which exits with 1.
-            Tulpep.Zallario.Utils.Entities.PasswordInBios passwordInBios = actions.HandleCheckIfBiosHasPassword(false);
+            Utils.Entities.PasswordInBios passwordInBios = actions.HandleCheckIfBiosHasPassword(false);
 
-            Tulpep.Zallario.Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
+            Utils.Entities.ProcessResponse sendResponse = new Utils.Entities.ProcessResponse
             {
                 ExitCode = passwordInBios.HasError ? 1 : 0,
                 StdOutput = passwordInBios.Output
