@@ -71,9 +71,9 @@ namespace Tulpep.EvneRix
                 if (resource == null)
                 {
                     _logging.Info("\tNot connection to active directory");
-                    return 2;
+                    return (int)ADValidation.DOMAIN_NOT_FOUND;
                 }
-                return _generalActions.IsADInformationValid(resource) ? 0 : 1;
+                return _generalActions.IsADInformationValid(resource) ? (int)ADValidation.OK : (int)ADValidation.NOT_REGISTERED;
             }
             catch (System.Exception ex)
             {
@@ -92,7 +92,7 @@ namespace Tulpep.EvneRix
                 }
 
                 _logging.Error("\tError validating AD information: " + message + "\n\n\tStack trace: " + stackTrace);
-                return 2;
+                return (int)ADValidation.DOMAIN_NOT_FOUND;
             }
         }
 
